@@ -80,9 +80,7 @@ namespace Sitecore.Support.Modules.Staging
       var entry = new HistoryEntry(HistoryCategory.Item, HistoryAction.Moved, e.Command.Item, e.Command.OldParentId, id);
       if (e.Command.Item.Database.Engines.TemplateEngine.IsTemplatePart(e.Command.Item) || IsStandardValue(e.Command.Item))
       {
-        // Unlike the other branches, this records the move as Deleted with key "#*", not as Moved
-        // with the old and new parent key.
-        entry = new HistoryEntry(HistoryCategory.Item, HistoryAction.Deleted, e.Command.Item, e.Command.OldParentId, "#*");
+        entry = new HistoryEntry(HistoryCategory.Item, HistoryAction.Moved, e.Command.Item, e.Command.OldParentId, "#*");
       }
 
       e.Command.Item.Database.Engines.HistoryEngine.Storage.AddEntry(entry);
