@@ -107,7 +107,7 @@ public class InitializeEnginesTests
   [Fact]
   public void MovedItemsAreKeyedByBothParents()
   {
-    var engine = Start(out var page, out var part, out var values);
+    var engine = Start(out var page, out var part, out _);
     var folder = engine.CreateItem("Folder", "Folder", web.Root);
     History.Clear();
     engine.MoveItem(page, folder);
